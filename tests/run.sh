@@ -1,0 +1,29 @@
+#!/usr/bin/env bash
+# Builds the setup, then runs the built exe as a user would, under Xvfb, with fresh temporary HOME and working
+# folders, and checks what it leaves behind.
+set -u
+cd "$(dirname "$0")/.."
+dotnet build -c Release || exit 1
+exe=$PWD/bin/Release/net48/MelvoDex-Setup.exe
+tmp=$(mktemp -d)
+trap 'rm -rf "$tmp"' EXIT
+passed=0 failed=0
+
+# Runs the setup exe $2 with HOME and the working folder set to $1; true when it closes by itself with exit code 0.
+run_setup() {
+  mkdir -p "$1" && (cd "$1" && env -u XDG_DATA_HOME HOME="$1" timeout 60 xvfb-run -a mono "$2")
+}
+
+test_fresh_install() {
+  local install=$tmp/install/.local/share/MelvoDex-Studio f
+  mkdir -p "$install/nodejs" && : > "$install/nodejs/node.exe" || return 1
+  run_setup "$tmp/install" "$exe" || return 1
+  [ -d "$install/uploads" ] && [ -d "$install/videos" ] || return 1
+  for f in $(cd payload && find . -type f); do cmp "payload/$f" "$install/$f" || return 1; done
+}
+
+for t in test_fresh_install; do
+  if $t; then passed=$((passed + 1)); echo "ok: $t"; else failed=$((failed + 1)); echo "FAILED: $t"; fi
+done
+echo "$passed passed, $failed failed"
+[ "$failed" -eq 0 ]
