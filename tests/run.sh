@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Builds the setup, then runs the built exe as a user would, under Xvfb, with fresh temporary HOME and working
-# folders, and checks what it leaves behind.
+# folders, and checks what it leaves behind. The fresh install's npm install needs the npm registry.
 set -u
 cd "$(dirname "$0")/.."
 dotnet build -c Release || exit 1
@@ -16,13 +16,23 @@ run_setup() {
 
 test_fresh_install() {
   local install=$tmp/install/.local/share/MelvoDex-Studio f
-  mkdir -p "$install/nodejs" && : > "$install/nodejs/node.exe" || return 1
+  mkdir -p "$install" && cp -r stubs/. "$install" || return 1
   run_setup "$tmp/install" "$exe" || return 1
   [ -d "$install/uploads" ] && [ -d "$install/videos" ] || return 1
   for f in $(cd payload && find . -type f); do cmp "payload/$f" "$install/$f" || return 1; done
+  grep -qx "registered $install" "$install/registered.txt" || return 1
+  for i in $(seq 300); do [ -f "$install/node_modules/playwright-core/package.json" ] && return 0; sleep 1; done
+  return 1
 }
 
-for t in test_fresh_install; do
+test_in_place() {
+  local dir=$tmp/in-place
+  mkdir -p "$dir/node_modules/playwright-core" && cp "$exe" "$dir" && cp -r stubs/. "$dir" || return 1
+  run_setup "$tmp/in-place-home" "$dir/MelvoDex-Setup.exe" || return 1
+  [ ! -e "$tmp/in-place-home/.local/share/MelvoDex-Studio" ] && grep -qx "registered $dir" "$dir/registered.txt"
+}
+
+for t in test_fresh_install test_in_place; do
   if $t; then passed=$((passed + 1)); echo "ok: $t"; else failed=$((failed + 1)); echo "FAILED: $t"; fi
 done
 echo "$passed passed, $failed failed"
