@@ -37,6 +37,7 @@ namespace RalvaVo
             statusLabel.Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Regular);
             statusLabel.ForeColor = System.Drawing.Color.FromArgb(226, 232, 240);
             statusLabel.AutoSize = false;
+            statusLabel.UseMnemonic = false;
             statusLabel.Bounds = new Rectangle(22, 56, 445, 42);
             Controls.Add(statusLabel);
 
