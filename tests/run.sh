@@ -32,7 +32,28 @@ test_in_place() {
   [ ! -e "$tmp/in-place-home/.local/share/MelvoDex-Studio" ] && grep -qx "registered $dir" "$dir/registered.txt"
 }
 
-for t in test_fresh_install test_in_place; do
+# Without Node.js in the install folder the setup downloads it: from the stand-in server, which only the setup's own
+# mount namespace sees as nodejs.org, with a throwaway CA that Mono trusts for the test's HOME alone.
+test_node_download() {
+  local home=$tmp/download srv=$tmp/srv pkg=node-v20.18.3-win-x64 install pid ok
+  install=$home/.local/share/MelvoDex-Studio
+  mkdir -p "$srv/dist/v20.18.3" "$tmp/zip/$pkg" "$home" && cp stubs/nodejs/node.exe "$tmp/zip/$pkg" || return 1
+  head -c 10100000 /dev/urandom > "$tmp/zip/$pkg/filler" &&
+    (cd "$tmp/zip" && python3 -m zipfile -c "$srv/dist/v20.18.3/$pkg.zip" "$pkg") || return 1
+  openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=test-ca -keyout "$tmp/ca.key" -out "$tmp/ca.pem" 2> /dev/null &&
+    openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=nodejs.org -addext subjectAltName=DNS:nodejs.org \
+      -CA "$tmp/ca.pem" -CAkey "$tmp/ca.key" -keyout "$tmp/key.pem" -out "$tmp/cert.pem" 2> /dev/null &&
+    HOME=$home cert-sync --user "$tmp/ca.pem" > /dev/null && echo "127.0.0.1 nodejs.org" > "$tmp/hosts" || return 1
+  python3 stubs/nodejs-dist-server.py "$srv" "$tmp/cert.pem" "$tmp/key.pem" 2> "$tmp/server.log" & pid=$!
+  for i in $(seq 50); do ss -ltn | grep -q 127.0.0.1:443 && break; sleep 0.1; done
+  export -f run_setup
+  unshare -m bash -c 'mount --bind "$0" /etc/hosts && run_setup "$1" "$2"' "$tmp/hosts" "$home" "$exe"; ok=$?
+  kill $pid
+  [ $ok -eq 0 ] && grep -q "GET /dist/v20.18.3/$pkg.zip HTTP/1.1\" 200" "$tmp/server.log" &&
+    cmp stubs/nodejs/node.exe "$install/nodejs/node.exe" && [ ! -e "$install/node_portable.zip" ] && [ ! -e "$install/$pkg" ]
+}
+
+for t in test_fresh_install test_in_place test_node_download; do
   if $t; then passed=$((passed + 1)); echo "ok: $t"; else failed=$((failed + 1)); echo "FAILED: $t"; fi
 done
 echo "$passed passed, $failed failed"
