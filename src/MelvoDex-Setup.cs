@@ -133,8 +133,10 @@ namespace RalvaVo
                         cPsi.CreateNoWindow = true;
                         cPsi.UseShellExecute = false;
                         cPsi.WindowStyle = ProcessWindowStyle.Hidden;
-                        Process cProc = Process.Start(cPsi);
-                        cProc.WaitForExit(90000);
+                        using (Process cProc = Process.Start(cPsi))
+                        {
+                            if (!cProc.WaitForExit(90000)) { cProc.Kill(); cProc.WaitForExit(); File.Delete(nodeZip); }
+                        }
                     }
 
                     // Fall back to WebClient if the download is missing or incomplete
@@ -168,8 +170,7 @@ namespace RalvaVo
                                 pPsi.CreateNoWindow = true;
                                 pPsi.UseShellExecute = false;
                                 pPsi.WindowStyle = ProcessWindowStyle.Hidden;
-                                Process pProc = Process.Start(pPsi);
-                                pProc.WaitForExit(60000);
+                                using (Process pProc = Process.Start(pPsi)) pProc.WaitForExit(60000);
                             }
                         }
 
@@ -185,10 +186,11 @@ namespace RalvaVo
 
                         try { File.Delete(nodeZip); } catch { }
                     }
+                    if (!File.Exists(nodePath)) throw new FileNotFoundException(nodePath);
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // Ignore download and extraction errors
+                    throw new Exception("Không tải hoặc giải nén được bộ nhân Node.js: " + ex.Message, ex);
                 }
             }
 
@@ -211,9 +213,16 @@ namespace RalvaVo
                     psi.CreateNoWindow = true;
                     psi.UseShellExecute = false;
                     psi.WindowStyle = ProcessWindowStyle.Hidden;
-                    Process.Start(psi);
+                    using (Process npmProc = Process.Start(psi))
+                    {
+                        npmProc.WaitForExit();
+                        if (npmProc.ExitCode != 0) throw new Exception("npm install: exit code " + npmProc.ExitCode);
+                    }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    throw new Exception("Không cài đặt được các gói của ứng dụng: " + ex.Message, ex);
+                }
             }
         }
 
@@ -250,11 +259,13 @@ namespace RalvaVo
                         ProcessStartInfo psiReg = new ProcessStartInfo(registerPath);
                         psiReg.WorkingDirectory = installDir;
                         psiReg.UseShellExecute = true;
-                        Process pReg = Process.Start(psiReg);
-                        pReg.WaitForExit(5000);
+                        using (Process pReg = Process.Start(psiReg)) pReg.WaitForExit(5000);
                     }
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    this.Invoke(new Action(delegate { MessageBox.Show(this, ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error); }));
+                }
                 this.BeginInvoke(new Action(delegate { this.Close(); }));
             });
             worker.IsBackground = true;
