@@ -107,10 +107,10 @@ namespace RalvaVo
         private void EnsureNodeAndPackages(string targetDir)
         {
             string nodePath = Path.Combine(targetDir, "nodejs", "node.exe");
-            string sub1Path = Path.Combine(targetDir, "node-v20.18.3-win-x64", "node.exe");
-            string sys1Path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "nodejs", "node.exe");
+            string extractedNodePath = Path.Combine(targetDir, "node-v20.18.3-win-x64", "node.exe");
+            string systemNodePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "nodejs", "node.exe");
 
-            bool nodeExists = File.Exists(nodePath) || File.Exists(sub1Path) || File.Exists(sys1Path);
+            bool nodeExists = File.Exists(nodePath) || File.Exists(extractedNodePath) || File.Exists(systemNodePath);
 
             if (!nodeExists)
             {
