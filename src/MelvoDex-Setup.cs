@@ -197,7 +197,7 @@ namespace RalvaVo
             string pkgPath = Path.Combine(targetDir, "node_modules", "playwright-core");
             string npmPath = Path.Combine(targetDir, "nodejs", "npm.cmd");
             
-            if (!File.Exists(Path.Combine(targetDir, "nodejs", "npm.cmd")))
+            if (!File.Exists(npmPath))
             {
                 npmPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "nodejs", "npm.cmd");
             }
